@@ -129,6 +129,13 @@ namespace UID
             set { _Erg_Name = value; }
         }
 
+        private string _Url = string.Empty;
+        public string Url
+        {
+            get { return _Url; }
+            set { _Url = value; }
+        }
+
         private string _Message = string.Empty;
         public string Message
         {
@@ -169,6 +176,10 @@ namespace UID
             // A new proxy is created for every call, so no connection state carries over between
             // calls.
             ISumAndDiff Proxy = XmlRpcProxyGen.Create<ISumAndDiff>();
+            if (!string.IsNullOrEmpty(_Url))
+            {
+                Proxy.Url = _Url;
+            }
             // The service takes the print flag as the text "ja" or "nein", not as a boolean.
             string resultSynthetic = Proxy.testMyClient(UstId_1, UstId_2, Firmenname, Ort, PLZ, Strasse, Druck ? "ja" : "nein");
 
