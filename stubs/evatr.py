@@ -6,6 +6,7 @@ from datetime import date, datetime
 from xml.sax.saxutils import escape
 from xmlrpc.server import SimpleXMLRPCServer
 
+DAY = "%d.%m.%Y"
 EU = "AT BE BG CY CZ DE DK EE EL ES FI FR HR HU IE IT LT LU LV MT NL PL PT RO SE SI SK".split()
 # foreign VAT ID: company name, place, postcode, street (None: not supplied), valid from, valid to
 REGISTER = {
@@ -34,17 +35,15 @@ def evatrRPC(UstId_1, UstId_2, Firmenname, Ort, PLZ, Strasse, Druck):
     else:
         start, end = entry[4], entry[5]
         if start > now.date():
-            code, ab = 203, start.strftime("%d.%m.%Y")
+            code, ab = 203, start.strftime(DAY)
         elif end is not None and end < now.date():
-            code, ab, bis = 204, start.strftime("%d.%m.%Y"), end.strftime("%d.%m.%Y")
+            code, ab, bis = 204, start.strftime(DAY), end.strftime(DAY)
         else:
             code = 200
-        for i, asked in enumerate((Firmenname, Ort, PLZ, Strasse)):
-            known = entry[i]
-            erg[i] = ("C" if not asked.strip() else "D" if known is None
-                      else "A" if asked.strip().lower() == known.lower() else "B")
+        for i, asked in enumerate(v.strip().lower() for v in (Firmenname, Ort, PLZ, Strasse)):
+            erg[i] = "C" if not asked else "D" if entry[i] is None else "A" if asked == entry[i].lower() else "B"
     fields = [("UstId_1", UstId_1), ("ErrorCode", str(code)), ("UstId_2", UstId_2), ("Druck", Druck),
-              ("Erg_PLZ", erg[2]), ("Ort", Ort), ("Datum", now.strftime("%d.%m.%Y")), ("PLZ", PLZ),
+              ("Erg_PLZ", erg[2]), ("Ort", Ort), ("Datum", now.strftime(DAY)), ("PLZ", PLZ),
               ("Erg_Ort", erg[1]), ("Uhrzeit", now.strftime("%H:%M:%S")), ("Erg_Name", erg[0]),
               ("Gueltig_ab", ab), ("Gueltig_bis", bis), ("Strasse", Strasse), ("Firmenname", Firmenname),
               ("Erg_Str", erg[3])]

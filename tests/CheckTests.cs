@@ -90,7 +90,8 @@ namespace UID.Tests
         [Fact]
         public void FailedCallLeavesNoEarlierOutput()
         {
-            _Check.Response(Own, "DK12345678", "Nordsee ApS", "Aarhus", "8000", "Hafen 1", true);
+            Assert.Equal(200, _Check.Response(Own, "DK12345678", "Nordsee ApS", "Aarhus", "8000", "Hafen 1", true));
+            Assert.Equal("D", _Check.Erg_Str);
             _Check.Url = "http://127.0.0.1:1/";
             Assert.ThrowsAny<Exception>(() => _Check.Response(Own, "DK12345678", "", "", "", "", true));
             Assert.Equal(string.Empty, _Check.Message + _Check.Erg_Name + _Check.Erg_Ort + _Check.Erg_PLZ + _Check.Erg_Str + _Check.Druck);
