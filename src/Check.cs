@@ -59,7 +59,7 @@ namespace UID
                     _ErrorCodes.Add(208, "Für die von Ihnen angefragte USt-IdNr. läuft gerade eine Anfrage von einem anderen Nutzer. Eine Bearbeitung ist daher nicht möglich. Bitte versuchen Sie es später noch einmal.");
                     _ErrorCodes.Add(209, "Die angefragte USt-IdNr. ist ungültig. Sie entspricht nicht dem Aufbau der für diesen EU-Mitgliedstaat gilt.");
                     _ErrorCodes.Add(210, "Die angefragte USt-IdNr. ist ungültig. Sie entspricht nicht den Prüfziffernregeln die für diesen EU-Mitgliedstaat gelten.");
-                    _ErrorCodes.Add(211, "Die angefragte USt-IdNr. ist ungültig. Sie entspricht nicht den Prüfziffernregeln die für diesen EU-Mitgliedstaat gelten.");
+                    _ErrorCodes.Add(211, "Die angefragte USt-IdNr. ist ungültig. Sie enthält unzulässige Zeichen.");
                     _ErrorCodes.Add(212, "Die angefragte USt-IdNr. ist ungültig. Sie enthält ein unzulässiges Länderkennzeichen.");
                     _ErrorCodes.Add(213, "Die Abfrage einer deutschen USt-IdNr. ist nicht möglich.");
                     _ErrorCodes.Add(214, "Ihre deutsche USt-IdNr. ist fehlerhaft. Sie beginnt mit 'DE' gefolgt von 9 Ziffern.");

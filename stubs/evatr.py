@@ -30,6 +30,8 @@ def evatrRPC(UstId_1, UstId_2, Firmenname, Ort, PLZ, Strasse, Druck):
         code = 213
     elif UstId_2[:2] not in EU:
         code = 212
+    elif not UstId_2.isalnum():
+        code = 211
     elif entry is None:
         code = 201
     else:

@@ -37,6 +37,9 @@ namespace UID.Tests
             Assert.Equal("Die angefragte USt-IdNr. ist gültig.", _Check.Message);
             Assert.Equal("nein", _Check.Druck);
 
+            Assert.Equal(211, _Check.Response(Own, "ATU-12345678", "", "", "", "", false));
+            Assert.Equal("Die angefragte USt-IdNr. ist ungültig. Sie enthält unzulässige Zeichen.", _Check.Message);
+
             Assert.Equal(215, _Check.Response(Own, "", "", "", "", "", false));
             Assert.StartsWith("Ihre Anfrage enthält nicht alle notwendigen Angaben für eine einfache", _Check.Message);
         }
