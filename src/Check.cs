@@ -14,13 +14,13 @@ namespace UID
     {
         [XmlRpcUrl("https://evatr.bff-online.de/")]
 
-        public interface ISumAndDiff : IXmlRpcProxy
+        public interface IEvatr : IXmlRpcProxy
         {
             /// <summary>
             /// The remote method name comes from this attribute, not from the C# method name.
             /// </summary>
             [XmlRpcMethodAttribute("evatrRPC")]
-            String testMyClient(
+            String EvatrRPC(
                  String UstId_1,
                  String UstId_2,
                  String Firmenname,
@@ -175,13 +175,13 @@ namespace UID
             int result = 0;
             // A new proxy is created for every call, so no connection state carries over between
             // calls.
-            ISumAndDiff Proxy = XmlRpcProxyGen.Create<ISumAndDiff>();
+            IEvatr Proxy = XmlRpcProxyGen.Create<IEvatr>();
             if (!string.IsNullOrEmpty(_Url))
             {
                 Proxy.Url = _Url;
             }
             // The service takes the print flag as the text "ja" or "nein", not as a boolean.
-            string resultSynthetic = Proxy.testMyClient(UstId_1, UstId_2, Firmenname, Ort, PLZ, Strasse, Druck ? "ja" : "nein");
+            string resultSynthetic = Proxy.EvatrRPC(UstId_1, UstId_2, Firmenname, Ort, PLZ, Strasse, Druck ? "ja" : "nein");
 
             System.Xml.XmlDocument resultDoc = new System.Xml.XmlDocument();
             // No resolver is set, so the reply's DTDs and external entities are not fetched while
