@@ -181,13 +181,13 @@ namespace UID
                 Proxy.Url = _Url;
             }
             // The service takes the print flag as the text "ja" or "nein", not as a boolean.
-            string resultSynthetic = Proxy.EvatrRPC(UstId_1, UstId_2, Firmenname, Ort, PLZ, Strasse, Druck ? "ja" : "nein");
+            string resultXml = Proxy.EvatrRPC(UstId_1, UstId_2, Firmenname, Ort, PLZ, Strasse, Druck ? "ja" : "nein");
 
             System.Xml.XmlDocument resultDoc = new System.Xml.XmlDocument();
             // No resolver is set, so the reply's DTDs and external entities are not fetched while
             // loading.
             resultDoc.XmlResolver = null;
-            resultDoc.LoadXml(resultSynthetic);
+            resultDoc.LoadXml(resultXml);
             System.Xml.XmlNodeList valueNodes = resultDoc.GetElementsByTagName("string");
             // The reply is read by position: every value travels as a <string> element in
             // name/value order, so index 3 is the result code's value. A failed parse leaves
