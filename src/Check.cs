@@ -192,12 +192,12 @@ namespace UID
             // The reply is read by position: every value travels as a <string> element in
             // name/value order, so index 3 is the result code's value. A failed parse leaves
             // result at 0, which maps to the "Programmfehler!" entry.
-            int.TryParse(valueNodes[3].InnerXml.ToString(), out result);
+            int.TryParse(valueNodes[3].InnerXml, out result);
 
             // Indices 23 and 25 hold the valid-from and valid-to dates. A failed or empty parse
             // leaves DateTime.MinValue, which still formats into the 203/204 messages.
-            DateTime.TryParse(valueNodes[23].InnerXml.ToString(), out GueltigAb);
-            DateTime.TryParse(valueNodes[25].InnerXml.ToString(), out GueltigBis);
+            DateTime.TryParse(valueNodes[23].InnerXml, out GueltigAb);
+            DateTime.TryParse(valueNodes[25].InnerXml, out GueltigBis);
 
             // These indices pick the per-field match codes (A to D) for name, place, postcode and
             // street, plus the print flag at 7. Any change in the reply's element order shifts all
